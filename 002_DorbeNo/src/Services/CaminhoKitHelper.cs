@@ -49,7 +49,7 @@ public static class CaminhoKitHelper
         {
             // Country keys found in PaisesData are swapped for their English name; unknown values
             // are kept as they came.
-            var pais = PaisesData.Lista.TryGetValue(info.Pais, out var p) ? p.Ingles : info.Pais;
+            var pais = PaisesData.Lista.TryGetValue(info.Pais, out var p) ? p.Nome : info.Pais;
             mesa[id] = new Clube { PaisIngles = pais, Nome = info.Nome, Selecao = info.Selecao };
         }
 

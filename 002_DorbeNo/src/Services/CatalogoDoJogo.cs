@@ -16,7 +16,15 @@ public static class CatalogoDoJogo
 
     public static readonly int[] Disponiveis = [Fm27, Fm26];
 
-    private const string RaizApi = "https://api.kits-catalog.example";
+    private const string RaizProducao = "https://api.kits-catalog.example";
+
+    /// <summary>
+    /// DORBENO_API_BASE aponta o catalogo para um servidor local; so vale https://127.0.0.1.
+    /// </summary>
+    private static string RaizApi =>
+        Environment.GetEnvironmentVariable("DORBENO_API_BASE") is { } local && local.StartsWith("https://127.0.0.1:", StringComparison.Ordinal)
+            ? local.TrimEnd('/')
+            : RaizProducao;
 
     public static bool Existe(int jogo) => jogo is Fm26 or Fm27;
 
