@@ -160,7 +160,7 @@ public partial class MainWindow : Window
             Nome = kit.Clube?.Nome ?? kit.TimeId;
             Tipo = TipoKitHelper.ParaTextoAmigavel(kit.Kit.Tipo);
             Status = Loc.T("status." + kit.Status);
-            EscudoService.Carregar(kit.TimeId, imagem => Application.Current.Dispatcher.InvokeAsync(() =>
+            EscudoService.Carregar(kit.TimeId, imagem => Application.Current?.Dispatcher.InvokeAsync(() =>
             {
                 Escudo = imagem;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Escudo)));
