@@ -6,7 +6,6 @@
  * config.xml) and reloads the list. Once loaded it also checks for an update of the app itself.
  */
 using System.ComponentModel;
-using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
