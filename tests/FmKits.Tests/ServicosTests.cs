@@ -69,9 +69,7 @@ public class ConfigServiceTests
 public class ComparacaoServiceTests
 {
     private static Kit Kit(string nome, string pasta = "3D", int versao = 2, string hash = "AB") =>
-        new() { Tipo = RegraKitTipo(nome), PastaDestino = pasta, NomeArquivo = nome, Versao = versao, Hash = hash };
-
-    private static string RegraKitTipo(string nome) => FmKits.Organizacao.RegraKit.LerNome(nome)?.Tipo ?? "";
+        new() { Tipo = FmKits.Organizacao.RegraKit.LerNome(nome)!.Value.Tipo, PastaDestino = pasta, NomeArquivo = nome, Versao = versao, Hash = hash };
 
     [Fact]
     public void Comparar_DaNovoDesatualizadoEAtualizado_EDescartaCaminhoInvalido()
