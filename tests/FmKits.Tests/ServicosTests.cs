@@ -136,6 +136,15 @@ public class CaminhoKitHelperTests
         Assert.Equal(1, CaminhoKitHelper.ReorganizarPastas(kits));
         Assert.Equal(["2D/Man/Scotland/Rangers/10_away_2d.png", "2D/Man/Scotland/Rangers/config.xml"], Arvore(kits));
     }
+
+    [Fact]
+    public void PastaGraphicsAPartirDoKits_SobeDaKits_MesmoComSeparadorNoFim()
+    {
+        var graphics = Path.Combine(Path.GetTempPath(), "graphics");
+
+        Assert.Equal(graphics, CaminhoKitHelper.PastaGraphicsAPartirDoKits(Path.Combine(graphics, "kits") + Path.DirectorySeparatorChar));
+        Assert.Equal(graphics, CaminhoKitHelper.PastaGraphicsAPartirDoKits(graphics));
+    }
 }
 
 public class TipoKitHelperTests

@@ -182,9 +182,9 @@ public static class AtualizacaoService
             InfoAtualizacao? info = System.Text.Json.JsonSerializer.Deserialize<InfoAtualizacao>(txt);
 
             // A manifest "1.4.1" against a current 1.4.0 passes; an equal or lower version ends
-            // the check.
+            // the check. The revision is dropped as in VersaoAtual, so "1.4.0.0" equals 1.4.0.
             if (info is null || !Version.TryParse(info.Versao, out Version? versaoSite)) return null;
-            if (versaoSite <= VersaoAtual) return null;
+            if (new Version(versaoSite.Major, versaoSite.Minor, Math.Max(0, versaoSite.Build)) <= VersaoAtual) return null;
 
             // A signed manifest that doesn't check out is ignored as a whole. One with no
             // signature at all is still returned, but PodeInstalar stays false.

@@ -87,10 +87,12 @@ public static class CaminhoKitHelper
         if (string.IsNullOrWhiteSpace(pastaJogo)) return "";
 
         // The last path name is compared case-insensitively after trimming trailing separators, so
-        // ...\Graphics\Kits maps to ...\Graphics while any other folder is returned unchanged.
-        return Path.GetFileName(pastaJogo.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+        // ...\Graphics\Kits and ...\Graphics\Kits\ map to ...\Graphics while any other folder is
+        // returned unchanged.
+        var semSeparador = pastaJogo.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        return Path.GetFileName(semSeparador)
                    .Equals(NomePastaKits, StringComparison.OrdinalIgnoreCase)
-            ? Directory.GetParent(pastaJogo)?.FullName ?? pastaJogo
+            ? Directory.GetParent(semSeparador)?.FullName ?? pastaJogo
             : pastaJogo;
     }
 

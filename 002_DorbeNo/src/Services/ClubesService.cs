@@ -150,7 +150,7 @@ public class ClubesService
                 lista.Clubes[iso] = new ClubeInfo
                 {
                     Nome     = nomeSelecao[0],
-                    Iso      = nomeSelecao[1],
+                    Iso      = iso,
                     Pais     = nomeDoPais.TryGetValue(nomeSelecao[1], out var nomePais) ? nomePais : nomeSelecao[0],
                     LigaNome = LigaSelecoes,
                     Selecao  = true
