@@ -337,10 +337,12 @@ public static class ConfigXml
         sb.AppendLine("\t<boolean id=\"amend\" value=\"true\"/>");
         sb.AppendLine();
         sb.AppendLine("\t<list id=\"maps\">");
-        // IDs that do not parse as a number sort after all numeric ones. A type missing from
-        // RegraKit.TiposArquivo gets index -1 and sorts before the known types of the same ID.
+        // IDs that do not parse as a number sort after all numeric ones, each ID kept together. A
+        // type missing from RegraKit.TiposArquivo gets index -1 and sorts before the known types of
+        // the same ID.
         foreach (var (id, tipo) in kits
                      .OrderBy(k => long.TryParse(k.Id, out var n) ? n : long.MaxValue) // ordem numerica do ID
+                     .ThenBy(k => k.Id, StringComparer.Ordinal)
                      .ThenBy(k => Array.IndexOf(RegraKit.TiposArquivo, k.Tipo)))
         {
             // Each from is "id_tipo". The destination comes only from RegraKit.DestinoNoJogo and

@@ -84,6 +84,7 @@ namespace FmKits.Organizacao
             // dentro do clube, na ordem de RegraKit.TiposArquivo.
             foreach (var (id, tipo) in kits
                 .OrderBy(k => long.TryParse(k.Id, out long n) ? n : long.MaxValue)
+                .ThenBy(k => k.Id, StringComparer.Ordinal)
                 .ThenBy(k => Array.IndexOf(RegraKit.TiposArquivo, k.Tipo)))
             {
                 b.AppendLine($"\t\t<record from=\"{id}_{tipo}\" to=\"{RegraKit.DestinoNoJogo(id, tipo)}\"/>");

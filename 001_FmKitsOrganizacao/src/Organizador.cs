@@ -500,10 +500,11 @@ public sealed class Organizador
             var raizTipo = Path.Combine(_kits, tipo);
             if (!Directory.Exists(raizTipo)) continue;
             // Only subfolders of each type root are visited, never the root itself. Folders that
-            // Layout.Intocavel matches are skipped.
-            foreach (var pasta in Directory.EnumerateDirectories(raizTipo, "*", SearchOption.AllDirectories).Where(p => !Layout.Intocavel(p, _kits)).ToList())
+            // Layout.Intocavel matches are skipped; an unreadable folder becomes a warning.
+            foreach (var pasta in Directory.EnumerateDirectories(raizTipo, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }).Where(p => !Layout.Intocavel(p, _kits)).ToList())
             {
-                AtualizarXmlDaPasta(pasta);
+                try { AtualizarXmlDaPasta(pasta); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _r.Avisos.Add($"Could not read '{pasta}': {ex.Message}"); }
             }
         }
     }
@@ -547,7 +548,7 @@ public sealed class Organizador
     private void ApagarPastasVazias()
     {
         // Deepest first, so a parent left empty by its children's move goes too.
-        foreach (var pasta in Directory.EnumerateDirectories(_kits, "*", SearchOption.AllDirectories).Where(p => !Layout.Dentro(p, _leftovers) && !Mesmo(p, _leftovers) && !Layout.Intocavel(p, _kits)).OrderByDescending(p => p.Length).ToList())
+        foreach (var pasta in Directory.EnumerateDirectories(_kits, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }).Where(p => !Layout.Dentro(p, _leftovers) && !Mesmo(p, _leftovers) && !Layout.Intocavel(p, _kits)).OrderByDescending(p => p.Length).ToList())
         {
             // The type roots are kept even when empty, matching their creation at the start of
             // Executar.
@@ -573,6 +574,7 @@ public sealed class Organizador
 
     private bool Mover(string de, string para, string motivo)
     {
+        var copiado = false;
         try
         {
             if (File.Exists(para))
@@ -586,6 +588,7 @@ public sealed class Organizador
             // Copying does not touch the source, so the sync engine treats it as an
             // ordinary new file and uploads it in the background.
             File.Copy(de, para);
+            copiado = true;
             // Keeping the time also keeps ModificadoEm meaningful for newest-wins choices on a
             // later run.
             File.SetLastWriteTimeUtc(para, File.GetLastWriteTimeUtc(de));   // Copy would stamp "now"; keep the original time
@@ -598,6 +601,8 @@ public sealed class Organizador
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
+            // A copy whose source stayed is taken back, so the target is not left taken.
+            if (copiado) try { File.Delete(para); } catch { /* fica onde esta */ }
             _r.Avisos.Add($"Could not move '{de}' to '{para}': {ex.Message}");
             LogOperacoes.Log($"  ERROR moving ({motivo}): {de} -> {para}: {ex.Message}");
             return false;

@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using Microsoft.AspNetCore.Builder;
 
 // As classes do app guardam estado estatico (tabela de clubes, pasta de dados) e os testes mudam
@@ -38,6 +40,31 @@ internal static class Comum
         Directory.CreateDirectory(Path.GetDirectoryName(caminho)!);
         File.WriteAllText(caminho, conteudo);
     }
+
+    /// <summary>
+    /// Roda a acao numa thread sem CAP_DAC_OVERRIDE e CAP_DAC_READ_SEARCH (as capacidades sao por
+    /// thread no Linux): como root, so assim uma pasta 000 fica ilegivel.
+    /// </summary>
+    public static T ComoUsuarioComum<T>(Func<T> acao)
+    {
+        T resultado = default!;
+        ExceptionDispatchInfo? erro = null;
+        var thread = new Thread(() =>
+        {
+            int[] cabecalho = [0x20080522, 0], dados = new int[6];   // versao 3; efetivo, permitido, herdavel
+            capget(cabecalho, dados);
+            dados[0] &= ~0b110;
+            capset(cabecalho, dados);
+            try { resultado = acao(); } catch (Exception ex) { erro = ExceptionDispatchInfo.Capture(ex); }
+        });
+        thread.Start();
+        thread.Join();
+        erro?.Throw();
+        return resultado;
+    }
+
+    [DllImport("libc")] private static extern int capget(int[] cabecalho, int[] dados);
+    [DllImport("libc")] private static extern int capset(int[] cabecalho, int[] dados);
 
     /// <summary>Os arquivos da arvore, relativos a ela, com "/" e em ordem.</summary>
     public static List<string> Arvore(string pasta) =>

@@ -1,3 +1,4 @@
+using System.Runtime.Versioning;
 using FmKits.Organizacao;
 using static FmKits.Tests.Comum;
 
@@ -96,6 +97,23 @@ public class OrganizadorTests
             "3D/Man/England/Arsenal/10_third_3d.png", "3D/Man/England/Arsenal/alt/extra.png", "3D/Man/England/Arsenal/config.xml",
             "Bench/10_away_3d.png", "KitsSuite/Meu/10_home_3d.png", "KitsSuite/Meu/config.xml", "outra/alt/10_gk_home_3d.png",
         ], Arvore(kits));
+    }
+
+    [Fact, UnsupportedOSPlatform("windows")]
+    public void PastaIlegivel_ViraAviso_EARodadaVaiAteOFim()
+    {
+        using var t = new PastaTemp();
+        var kits = t["Kits"];
+        Escrever(Path.Combine(kits, "solto/10_home_3d.png"));
+        var trancada = Path.Combine(kits, "3D/trancada");
+        Directory.CreateDirectory(Path.Combine(trancada, "dentro"));
+        File.SetUnixFileMode(trancada, UnixFileMode.None);
+
+        var r = ComoUsuarioComum(() => Organizar(kits));
+        File.SetUnixFileMode(trancada, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        Assert.Contains(r.Avisos, a => a.Contains(trancada));
+        Assert.Equal(["3D/Man/England/Arsenal/10_home_3d.png", "3D/Man/England/Arsenal/config.xml"], Arvore(kits));
     }
 
     [Fact]
