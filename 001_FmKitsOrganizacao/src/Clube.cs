@@ -90,7 +90,7 @@ public sealed class PastasDosClubes
         {
             // National teams all share one country folder and fall outside the "(Woman)" rule, so
             // two national teams with the same name are told apart only by the ID suffix.
-            var pais = clube.Selecao ? "National Teams" : NomeSeguro(clube.PaisIngles, "Other");
+            var pais = clube.Selecao ? Layout.NationalTeams : NomeSeguro(clube.PaisIngles, Layout.Other);
             // A name with nothing valid left falls back to the ID, which cannot clash with another
             // club's ID.
             pastas[id] = (pais, NomeSeguro(clube.Nome, id));

@@ -23,9 +23,9 @@ public sealed class Organizador
     /// </summary>
     private static readonly (string Antiga, string Destino)[] PastasAntigas =
     {
-        ("Old Kits", "Replaced"),
-        ("Leftover Kits", "Duplicates"),
-        ("Leftovers", ""),
+        ("Old Kits", Layout.Replaced),
+        ("Leftover Kits", Layout.Duplicates),
+        (Layout.Leftovers, ""),
     };
 
     private readonly string _kits;
@@ -166,7 +166,7 @@ public sealed class Organizador
         var busca = _opcoes.PastaGraphics ?? _kits;
         var resultado = new List<XmlLido>();
         // Recursive and filtered by Layout.Intocavel, because Enumerar's semAlt defaults to true.
-        foreach (var caminho in Enumerar(busca, "config.xml", true))
+        foreach (var caminho in Enumerar(busca, Layout.ConfigXml, true))
         {
             if (Layout.Dentro(caminho, _leftovers)) continue;
             var registros = ConfigXml.Ler(caminho);
@@ -283,7 +283,7 @@ public sealed class Organizador
         var vencedor = preferido
             ?? candidatos.FirstOrDefault(c => Mesmo(c.Caminho, certo))
             ?? candidatos.OrderByDescending(c => c.ModificadoEm).ThenByDescending(c => c.Tamanho).First();
-        var duplicatas = Path.Combine(_leftovers, "Duplicates", RegraKit.PastaDoTipo(tipo), _pastas.Subpasta(id));
+        var duplicatas = Path.Combine(_leftovers, Layout.Duplicates, RegraKit.PastaDoTipo(tipo), _pastas.Subpasta(id));
 
         var jaNoLugar = Mesmo(vencedor.Caminho, certo);
         // A single file already in place has nothing to report, so it is not logged.
@@ -401,14 +401,14 @@ public sealed class Organizador
     /// </summary>
     private void TirarNaoMapeados()
     {
-        var naoMapeados = Path.Combine(_leftovers, "Unmapped");
+        var naoMapeados = Path.Combine(_leftovers, Layout.Unmapped);
         // Recursive, with Layout.Intocavel applied. Files in the leftovers folder, config.xml
         // files and .tmp files are left alone.
         foreach (var caminho in Enumerar(_kits, "*", true))
         {
             if (Layout.Dentro(caminho, _leftovers)) continue;
             var nome = Path.GetFileName(caminho);
-            if (nome.Equals("config.xml", StringComparison.OrdinalIgnoreCase) || nome.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue;
+            if (nome.Equals(Layout.ConfigXml, StringComparison.OrdinalIgnoreCase) || nome.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue;
 
             // A file whose kit name resolves to its own path is a placed kit. Any other file,
             // kit-named or not, moves away.
@@ -487,7 +487,7 @@ public sealed class Organizador
         var raizGraficos = _opcoes.PastaGraphics ?? Path.GetDirectoryName(_kits)!;
         var pasta = Path.GetDirectoryName(caminhoXml)!;
         var relativo = Layout.Dentro(pasta, raizGraficos) ? Path.GetRelativePath(raizGraficos, pasta) : Path.GetFileName(pasta);
-        return Layout.CaminhoLivre(Path.Combine(_leftovers, "Old XML", relativo), "config.old.xml");
+        return Layout.CaminhoLivre(Path.Combine(_leftovers, Layout.OldXml, relativo), Layout.ConfigOld);
     }
 
     /// <summary>
@@ -515,7 +515,7 @@ public sealed class Organizador
     public void AtualizarXmlDaPasta(string pasta)
     {
         var kits = ConfigXml.KitsDaPasta(pasta).ToList();
-        var xml = Path.Combine(pasta, "config.xml");
+        var xml = Path.Combine(pasta, Layout.ConfigXml);
         if (kits.Count == 0)
         {
             if (File.Exists(xml) && Mover(xml, DestinoXmlAntigo(xml), "club folder without kits")) _r.XmlAposentados++;

@@ -289,7 +289,7 @@ public static class Sobras
         // Inside the kits folder the subpath is kept, so kits/3D/clubA/x.png goes to
         // leftovers/Replaced/3D/clubA. A file from elsewhere goes straight into Replaced.
         bool pendurado = Layout.Dentro(pasta, pastaKits);
-        string destino = Layout.CaminhoLivre(Path.Combine(Layout.PastaLeftovers(pastaKits), "Replaced",
+        string destino = Layout.CaminhoLivre(Path.Combine(Layout.PastaLeftovers(pastaKits), Layout.Replaced,
             pendurado ? Path.GetRelativePath(pastaKits, pasta) : ""), Path.GetFileName(caminhoAtual));
         LogOperacoes.CriarPasta(Path.GetDirectoryName(destino)!);
         // The file is moved, not copied, so the original path is free for the new file.
@@ -308,8 +308,8 @@ public static class Sobras
         // renamed.
         var raiz = Layout.AcharGraphics(pasta);
         string destino = raiz != null
-            ? Layout.CaminhoLivre(Path.Combine(Layout.PastaLeftovers(Layout.PastaKits(raiz)), "Old XML", Path.GetRelativePath(raiz, pasta)), "config.old.xml")
-            : Layout.CaminhoLivre(pasta, "config.old.xml");
+            ? Layout.CaminhoLivre(Path.Combine(Layout.PastaLeftovers(Layout.PastaKits(raiz)), Layout.OldXml, Path.GetRelativePath(raiz, pasta)), Layout.ConfigOld)
+            : Layout.CaminhoLivre(pasta, Layout.ConfigOld);
         LogOperacoes.CriarPasta(Path.GetDirectoryName(destino)!);
         // The move clears the way for the replacement config.xml at the same path.
         File.Move(caminhoXml, destino);
