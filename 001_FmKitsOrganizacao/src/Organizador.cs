@@ -10,9 +10,7 @@
 namespace FmKits.Organizacao;
 
 /// <summary>
-/// Organize: turn a pile of kits into the layout of Layout.cs.
-///
-/// Organize: pego uma pilha de kits e o transformo no layout de Layout.cs
+/// Pega uma pilha de kits e a transforma no layout de Layout.cs.
 /// </summary>
 public sealed class Organizador
 {
@@ -56,7 +54,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método principal -- comanda tudo.
+    /// Método principal -- comanda tudo.
     /// </summary>
     public Resultado Executar()
     {
@@ -111,7 +109,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que muda as pastas antigas pras novas.
+    /// Método que muda as pastas antigas pras novas.
     /// </summary>
     private void MigrarPastasAntigas()
     {
@@ -156,7 +154,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que lista os arquivos de configuração.
+    /// Método que lista os arquivos de configuração.
     /// </summary>
     private List<XmlLido> ListarXml()
     {
@@ -191,7 +189,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que agroupa os Kits
+    /// Método que agrupa os kits.
     /// </summary>
     private Dictionary<(string Id, string Tipo), List<Candidato>> Agrupar(List<XmlLido> xmls)
     {
@@ -261,7 +259,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que resolve grupos de kits.
+    /// Método que resolve grupos de kits.
     /// Como um mesmo arquivo pode estar em mais de um lugar, é necessário ter certeza qlqr novo arquivo fica no lugar
     /// </summary>
     private void ResolverGrupo(string id, string tipo, List<Candidato> candidatos)
@@ -349,7 +347,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que achar qlqr pasta _Alt ou diferente nas pastas de origem relativa, e as levas pro destino
+    /// Método que acha as pastas alt nas pastas de origem e as leva pro destino.
     /// </summary>
     private void MoverAlt()
     {
@@ -397,7 +395,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que tira Leftovers que não são qlqr kit na pasta kits
+    /// Método que tira para Leftovers o que não é kit no lugar certo na pasta Kits.
     /// </summary>
     private void TirarNaoMapeados()
     {
@@ -422,7 +420,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método que trata os arquivos antigos de config.xml
+    /// Método que trata os arquivos antigos de config.xml
     /// </summary>
     private void TratarXml(List<XmlLido> xmls)
     {
@@ -491,7 +489,7 @@ public sealed class Organizador
     }
 
     /// <summary>
-    /// Organize (Portuguese): método para gerar config.xmls nas pastas de cada clube, no lugar de qlqr config.xml anterior
+    /// Método para gerar config.xmls nas pastas de cada clube, no lugar de qlqr config.xml anterior
     /// </summary>
     private void GerarXmlDasPastasDeClube()
     {
@@ -570,7 +568,7 @@ public sealed class Organizador
         }
     }
 
-    // --- moves recorded in the daily journal ---------------------------------------------
+    // --- moves recorded in the journal ---------------------------------------------
 
     private bool Mover(string de, string para, string motivo)
     {
@@ -697,7 +695,7 @@ public sealed class Organizador
         public int XmlAposentados { get; set; }  // config.xmls moved to Old XML
         public int XmlReescritos { get; set; }   // kit records taken out rather than the file moved away
         public List<string> Avisos { get; } = new();
-        /// <summary>Everything that changed, in order, for the daily journal to note.</summary>
+        /// <summary>Everything that changed, in order, for the journal to note.</summary>
         public Diario Diario { get; } = new();
         /// <summary>
         /// Organizados is left out because it also counts kits that were already in place.

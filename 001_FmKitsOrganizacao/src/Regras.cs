@@ -141,7 +141,7 @@ public static class VersoesFM
         // The lookahead keeps a name ending in '260' from reading as 26.
         var ocorrencias = NaPasta.Matches(caminho);
         // Exactly two digits are captured, so int.Parse cannot fail or overflow here.
-        return ocorrencias.Count == 0 ? (int?)null : int.Parse(ocorrencias[^1].Groups[1].Value);
+        return ocorrencias.Count == 0 ? null : int.Parse(ocorrencias[^1].Groups[1].Value);
     }
 
     /// <summary>A versão lida do ProductVersion do executável, quando traz "fmNN".</summary>
@@ -151,7 +151,7 @@ public static class VersoesFM
         // The lookbehind rejects 'xfm26' and the lookahead rejects 'fm261'. Only the first
         // isolated match counts, so '1.0-fm27' gives 27.
         var m = NaVersaoDoExe.Match(productVersion);
-        return m.Success ? int.Parse(m.Groups[1].Value) : (int?)null;
+        return m.Success ? int.Parse(m.Groups[1].Value) : null;
     }
 
     /// <summary>De qual família é um processo: pela versão do executável e, sem ela, pelo caminho dele.</summary>
