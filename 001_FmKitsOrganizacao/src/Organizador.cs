@@ -202,7 +202,7 @@ public sealed class Organizador
             if (!grupos.TryGetValue(chave, out var lista)) grupos[chave] = lista = new List<Candidato>();
             // A file already in the list is not added again, whether two xmls map it or it is both
             // mapped and loose. The comparison ignores case.
-            if (lista.Any(dc => string.Equals(dc.Caminho, caminho, StringComparison.OrdinalIgnoreCase))) return;
+            if (lista.Any(c => string.Equals(c.Caminho, caminho, StringComparison.OrdinalIgnoreCase))) return;
             var info = new FileInfo(caminho);
             lista.Add(new Candidato
             {
@@ -428,9 +428,9 @@ public sealed class Organizador
         {
             if (!File.Exists(xml.Caminho)) continue;          // already handled with a parent folder
             var dentro = Layout.Dentro(xml.Caminho, _kits);
-            // soKits means at least one kit record, and sobra at least one non-kit record. An xml
+            // temKits means at least one kit record, and sobra at least one non-kit record. An xml
             // with no kits outside Kits falls through both branches and stays untouched.
-            var soKits = xml.Registros.Any(r => r.Kit is not null);
+            var temKits = xml.Registros.Any(r => r.Kit is not null);
             var sobra = xml.Registros.Any(r => r.Kit is null);
 
             // Our own per-club file that still has its place: it gets rewritten below from the
@@ -441,11 +441,11 @@ public sealed class Organizador
             // Example: an xml outside Kits with three kit records and two background records has
             // both flags set, so it takes the strip branch. An xml inside Kits is always retired
             // here, even one with no records at all.
-            if (dentro || (soKits && !sobra))
+            if (dentro || (temKits && !sobra))
             {
                 if (Mover(xml.Caminho, DestinoXmlAntigo(xml.Caminho), "old config.xml")) _r.XmlAposentados++;
             }
-            else if (soKits)
+            else if (temKits)
             {
                 // Graphics folders: the xml also holds the graphics' own records (backgrounds and
                 // the like). The kits are gone from it, but a copy of the original is kept first.

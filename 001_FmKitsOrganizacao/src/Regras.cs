@@ -201,14 +201,14 @@ public static class Sobras
         {
             try
             {
-                string arq = Path.TrimEndingDirectorySeparator(Path.GetFullPath(pasta));
+                string pastaNova = Path.TrimEndingDirectorySeparator(Path.GetFullPath(pasta));
                 // Folders that are missing, outside kits, inside leftovers or flagged by
                 // Layout.Intocavel are skipped silently.
-                if (!Directory.Exists(arq) || !Layout.Dentro(arq, kits) || Layout.Dentro(arq, leftovers) || Layout.Intocavel(arq, kits)) continue;
+                if (!Directory.Exists(pastaNova) || !Layout.Dentro(pastaNova, kits) || Layout.Dentro(pastaNova, leftovers) || Layout.Intocavel(pastaNova, kits)) continue;
                 // A folder counts only when all its kits share one club id. A later folder for the
                 // same type and club overwrites an earlier one in the map.
-                var kitsDa = ConfigXml.KitsDaPasta(arq).Select(k => k.Id).Distinct().ToList();
-                if (kitsDa.Count == 1) alvo[(TipoDe(kits, arq), kitsDa[0])] = arq;
+                var idsDaPasta = ConfigXml.KitsDaPasta(pastaNova).Select(k => k.Id).Distinct().ToList();
+                if (idsDaPasta.Count == 1) alvo[(TipoDe(kits, pastaNova), idsDaPasta[0])] = pastaNova;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
@@ -239,8 +239,8 @@ public static class Sobras
                 // such as '2D' itself.
                 if (Layout.Intocavel(pai, kits) || Path.GetRelativePath(kits, pai).Split(Path.DirectorySeparatorChar).Length < 2)
                     continue; // alternativa solta direto num tipo: não pertence a clube nenhum
-                var club = ConfigXml.KitsDaPasta(pai).Select(k => k.Id).Distinct().ToList();
-                if (club.Count != 1 || !alvo.TryGetValue((TipoDe(kits, pai), club[0]), out string? dest)) continue; // clube e tipo sem pasta nova: fica onde está
+                var idsDoPai = ConfigXml.KitsDaPasta(pai).Select(k => k.Id).Distinct().ToList();
+                if (idsDoPai.Count != 1 || !alvo.TryGetValue((TipoDe(kits, pai), idsDoPai[0]), out string? dest)) continue; // clube e tipo sem pasta nova: fica onde está
                 if (string.Equals(Path.GetFullPath(pai), dest, StringComparison.OrdinalIgnoreCase)) continue; // já está junto do clube
                 // Usa a pasta alternativa que o destino já tiver; sem ela, cria uma com o nome da de origem.
                 string destAlt = Directory.EnumerateDirectories(dest).FirstOrDefault(d => Layout.EhAlt(Path.GetFileName(d))) ?? Path.Combine(dest, Path.GetFileName(alt));
