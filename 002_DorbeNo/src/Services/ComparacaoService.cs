@@ -14,7 +14,7 @@ public class ComparacaoService
     {
         var resultado = new ResultadoComparacao();
         // A manifest without a game number is treated as game 26 for the licensed check.
-        var jogo = manifestRemoto.Jogo.GetValueOrDefault(26);
+        var jogo = manifestRemoto.Jogo.GetValueOrDefault(CatalogoDoJogo.Fm26);
         var puladosLicenciado = 0;
 
         foreach (var time in manifestRemoto.Times)

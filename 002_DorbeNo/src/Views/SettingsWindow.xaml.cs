@@ -120,12 +120,12 @@ public partial class SettingsWindow : Window
     void MarcarCatalogo(int jogo)
     {
         // Both radios are assigned explicitly so a stale check never survives a change of value.
-        RadioCatalogo27.IsChecked = jogo == 27;
-        RadioCatalogo26.IsChecked = jogo == 26;
+        RadioCatalogo27.IsChecked = jogo == CatalogoDoJogo.Fm27;
+        RadioCatalogo26.IsChecked = jogo == CatalogoDoJogo.Fm26;
     }
 
     /// <summary>Catalog the user chose: 26 when the 26 radio is checked, otherwise 27.</summary>
-    int CatalogoMarcado => RadioCatalogo26.IsChecked == true ? 26 : 27;
+    int CatalogoMarcado => RadioCatalogo26.IsChecked == true ? CatalogoDoJogo.Fm26 : CatalogoDoJogo.Fm27;
 
     /// <summary>Sets the radio to the version of the current folder.</summary>
     void SeguirCatalogoDaPasta()
@@ -266,12 +266,11 @@ public partial class SettingsWindow : Window
 
     private int ContarArquivosDeKit(string pastaBase)
     {
-        // Only these three subfolders are searched, recursively; missing ones add nothing, so a
+        // Only the three type subfolders are searched, recursively; missing ones add nothing, so a
         // new kits folder reports 0.
-        string[] subpastas = { "3D", "GK", "2D" };
         int total = 0;
 
-        foreach (string subpasta in subpastas)
+        foreach (string subpasta in Layout.Tipos)
         {
             string caminho = Path.Combine(pastaBase, subpasta);
             if (Directory.Exists(caminho))
