@@ -44,18 +44,18 @@ public static class CaminhoKitHelper
         // already loaded.
         if (clubes is null) return;
 
-        var mesa = new Dictionary<string, Clube>(clubes.Clubes.Count);
+        var tabela = new Dictionary<string, Clube>(clubes.Clubes.Count);
         foreach (var (id, info) in clubes.Clubes)
         {
             // Country keys found in PaisesData are swapped for their English name; unknown values
             // are kept as they came.
             var pais = PaisesData.Lista.TryGetValue(info.Pais, out var p) ? p.Nome : info.Pais;
-            mesa[id] = new Clube { PaisIngles = pais, Nome = info.Nome, Selecao = info.Selecao };
+            tabela[id] = new Clube { PaisIngles = pais, Nome = info.Nome, Selecao = info.Selecao };
         }
 
         // The new PastasDosClubes replaces the old one entirely, so clubs missing from the new
         // list disappear from the table.
-        _pastas = new PastasDosClubes(mesa);
+        _pastas = new PastasDosClubes(tabela);
         _clubesCarregados = true;
     }
 

@@ -138,20 +138,20 @@ public class ClubesService
                 if (pais.Nome.Length > 0)
                     nomeDoPais.TryAdd(pais.Nome, chave);
 
-            foreach (var (iso, nomeSelecao) in selecoes)
+            foreach (var (iso, selecao) in selecoes)
             {
                 // Catalogue entries win: an ISO key already in the list is left untouched, and
                 // arrays shorter than two items are skipped.
-                if (nomeSelecao.Length < 2 || lista.Clubes.ContainsKey(iso))
+                if (selecao.Length < 2 || lista.Clubes.ContainsKey(iso))
                     continue;
 
                 // Pais becomes the PaisesData key whose name matches the second item, and falls
                 // back to the team name when none matches.
                 lista.Clubes[iso] = new ClubeInfo
                 {
-                    Nome     = nomeSelecao[0],
+                    Nome     = selecao[0],
                     Iso      = iso,
-                    Pais     = nomeDoPais.TryGetValue(nomeSelecao[1], out var nomePais) ? nomePais : nomeSelecao[0],
+                    Pais     = nomeDoPais.TryGetValue(selecao[1], out var chavePais) ? chavePais : selecao[0],
                     LigaNome = LigaSelecoes,
                     Selecao  = true
                 };
